@@ -1,0 +1,9 @@
+using MelviRix.DataProvider;
+
+namespace MelviRix.Device
+{
+    public struct UETime
+    {
+        private DataRawTime rawTime;
+    }
+}
