@@ -555,7 +555,7 @@ namespace MelviRix.Device
             if (result)
             {
                 LoginErrorCode loginResult = InternalLogin();
-                if (loginResult == LoginErrorCode.Allow)
+                if (loginResult == LoginErrorCode.None)
                 {
                     this.isReadyToRequireData = UpdateDeviceConfig();
 
@@ -582,7 +582,7 @@ namespace MelviRix.Device
             {
                 if (this.OnMonitorError != null)
                 {
-                    this.OnMonitorError(this, this.firstTimeConnect ? MonitorErrorType.FailedToConnect : MonitorErrorType.ConnectionLost);
+                    this.OnMonitorError(this, this.firstTimeConnect ? MonitorErrorType.FirstConnectFailed : MonitorErrorType.ConnectFailed);
                 }
             }
             this.firstTimeConnect = false;

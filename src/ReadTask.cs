@@ -1,4 +1,4 @@
-using MelviRix.LogProvider;
+using MelviRix.Log;
 
 namespace MelviRix.Device
 {

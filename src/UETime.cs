@@ -1,4 +1,4 @@
-using MelviRix.DataProvider;
+using MelviRix.Data.Provider;
 
 namespace MelviRix.Device
 {
