@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 using MelviRix.Device.Example;
 using MelviRix.Device.StandIn;

@@ -1,5 +1,3 @@
-using System;
-
 using MelviRix.Data.Core;
 using Xunit;
 

@@ -1,5 +1,3 @@
-using System;
-
 using MelviRix.Device.StandIn;
 using Xunit;
 
