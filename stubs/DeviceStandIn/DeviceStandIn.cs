@@ -111,6 +111,10 @@ namespace MelviRix.Device.StandIn
             {
                 // The listener was stopped.
             }
+            catch (InvalidOperationException)
+            {
+                // The listener was stopped before it accepted, or its socket was disposed.
+            }
         }
 
         private void Serve(object state)
