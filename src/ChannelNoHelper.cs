@@ -77,9 +77,10 @@ namespace MelviRix.Device
         public static UInt32 ConvertFromFullStr(string chFullNoStr)
         {
             UInt32 ret = 1;
-            if (chFullNoStr.StartsWith("CHA") || chFullNoStr.StartsWith("CHC"))
-            {
+            if (chFullNoStr.Length > 2 && chFullNoStr.StartsWith("CH") && char.IsLetter(chFullNoStr[2]))
+            {   // 字符前缀，如 CHA025
                 UInt32.TryParse(chFullNoStr.Substring(3), out ret);
+                ret = ret | CHNOTYPE_CharPrefix | ((UInt32)(chFullNoStr[2] - 'A') << 24);
             }
             else if (chFullNoStr.StartsWith("CH"))
             {

@@ -500,7 +500,7 @@ namespace MelviRix.Device
                     {
                         if (error == ReadDataError.ConfigChanged || error == ReadDataError.TimeChanged)
                         {
-                            break;
+                            // 配置变更在下面处理
                         }
                         else
                         {
@@ -559,7 +559,7 @@ namespace MelviRix.Device
                 {
                     this.isReadyToRequireData = UpdateDeviceConfig();
 
-                    if (GetDeviceMonitorSetting().GetTotalChannelNum() <= 0)
+                    if (GetDeviceMonitorSetting() == null || GetDeviceMonitorSetting().GetTotalChannelNum() <= 0)
                     {
                         this.isReadyToRequireData = false;
                         if (this.OnMonitorError != null)

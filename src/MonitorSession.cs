@@ -336,7 +336,8 @@ namespace MelviRix.Device
             if (dataProviders.Count == session.dataProviders.Count)
             {
                 isConsistent = true;
-                for (int i = 0; i < dataProviders.Count; i++)
+                // The loop stops at the first group found not consistent.
+                for (int i = 0; i < dataProviders.Count && isConsistent; i++)
                 {
                     // Groups without a provider or data on both sides, or with different
                     // intervals, are not compared.
@@ -441,8 +442,9 @@ namespace MelviRix.Device
                     else if (newSession.HasData(i))
                     {
                         // When this group has no data, the new session's provider object itself is
-                        // taken over rather than copied.
+                        // taken over rather than copied, with its device number offset.
                         dataProviders[i] = newSession.GetDataProvider(i);
+                        deviceDataNoOffsets[i] = newSession.deviceDataNoOffsets[i];
                     }
                 }
             }

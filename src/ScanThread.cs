@@ -7,6 +7,8 @@
  * through an event.
  */
 using System;
+using System.Diagnostics;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 
 namespace MelviRix.Device
@@ -42,6 +44,7 @@ namespace MelviRix.Device
                     // Slots are counted from this moment, so the first OnScan fires immediately
                     // with the start time.
                     startScanTime = DateTime.Now;
+                    scanClock = Stopwatch.StartNew();
                     nextScanTime = startScanTime;
                     startEvent.Reset();
                     stopEvent.Reset();
@@ -83,9 +86,10 @@ namespace MelviRix.Device
         {
             lock (lockObject)
             {
-                // After a stop has begun the action is dropped without running, so the caller is
-                // not left waiting for a thread that no longer answers.
-                if (!exit)
+                // Before Start, after a stop has begun or once the thread has died, the action is
+                // dropped without running, so the caller is not left waiting for a thread that no
+                // longer answers.
+                if (!exit && thread != null && thread.IsAlive)
                 {
                     // 把指定的動作丟給 scan thread 執行
                     insertAction = action;
@@ -94,6 +98,11 @@ namespace MelviRix.Device
                     // ever pending and insertAction is not overwritten.
                     actionFinishedEvent.WaitOne();
                     insertAction = null;
+                    // An exception of the action is thrown again here, on the caller's thread.
+                    ExceptionDispatchInfo exception = actionException;
+                    actionException = null;
+                    if (exception != null)
+                        exception.Throw();
                 }
             }
         }
@@ -107,7 +116,9 @@ namespace MelviRix.Device
 
             while (!exit)
             {
-                DateTime now = DateTime.Now;
+                // The time is counted on a monotonic clock from Start, so a change of the system
+                // clock neither stops the scans nor replays slots.
+                DateTime now = startScanTime + scanClock.Elapsed;
                 bool insert = false;
                 // Missed slots are replayed one by one. For example, with a 1 s interval,
                 // nextScanTime 10:00:00 and now 10:00:02.5, OnScan gets 10:00:00 with skip true,
@@ -137,7 +148,15 @@ namespace MelviRix.Device
                 }
                 if (insert && insertAction != null)
                 {
-                    insertAction();
+                    try
+                    {
+                        insertAction();
+                    }
+                    catch (Exception exp)
+                    {
+                        // The caller gets the exception from SyncExecute; the scan thread goes on.
+                        actionException = ExceptionDispatchInfo.Capture(exp);
+                    }
                     actionFinishedEvent.Set();
                 }
             }
@@ -168,6 +187,7 @@ namespace MelviRix.Device
 
         private Thread thread;
         DateTime startScanTime;
+        Stopwatch scanClock;
         DateTime nextScanTime;
         ManualResetEvent startEvent;
         ManualResetEvent stopEvent;
@@ -177,6 +197,7 @@ namespace MelviRix.Device
         private AutoResetEvent newActionEvent;
         private AutoResetEvent actionFinishedEvent;
         private Action insertAction;
+        private ExceptionDispatchInfo actionException;
 
         #endregion
     }

@@ -106,6 +106,12 @@ namespace MelviRix.Device
                 catch (Exception exp)
                 {
                     LogWriter.Instance.WriteToLog(exp);
+                    // The socket of a failed attempt is closed at once, so no handle is left behind.
+                    if (this.socket != null)
+                    {
+                        this.socket.Close();
+                        this.socket = null;
+                    }
                 }
             }
             return result;
@@ -119,8 +125,16 @@ namespace MelviRix.Device
             if (this.opened)
             {
                 // Both directions are shut down before the socket is closed, and the socket
-                // reference is dropped so the next Open creates a fresh one.
-                this.socket.Shutdown(SocketShutdown.Both);
+                // reference is dropped so the next Open creates a fresh one. A connection the peer
+                // has reset may refuse the shutdown; it is logged and the socket is closed anyway.
+                try
+                {
+                    this.socket.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception exp)
+                {
+                    LogWriter.Instance.WriteToLog(exp);
+                }
                 this.socket.Close();
                 this.socket = null;
                 this.opened = false;

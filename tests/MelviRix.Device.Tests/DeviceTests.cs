@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using MelviRix.Device.Example;
 using MelviRix.Device.StandIn;
@@ -134,6 +135,47 @@ namespace MelviRix.Device.Tests
             }
         }
 
+        /// <summary>
+        /// A device that has no monitor setting.
+        /// </summary>
+        class SettingLessDevice : LoggerDevice
+        {
+            public SettingLessDevice(UInt16 port) : base("127.0.0.1", port, "admin", "secret") { }
+
+            protected override DeviceMonitorSetting GetDeviceMonitorSetting()
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A device whose third read reports a changed config; it counts its config reads.
+        /// </summary>
+        class ConfigChangingDevice : LoggerDevice
+        {
+            public ConfigChangingDevice(UInt16 port) : base("127.0.0.1", port, "admin", "secret") { }
+
+            public int ConfigReads;
+            private int reads;
+
+            protected override bool UpdateDeviceConfig(out bool configChanged)
+            {
+                this.ConfigReads++;
+                return base.UpdateDeviceConfig(out configChanged);
+            }
+
+            protected override bool ReadData(int monitorGroupIndex, ref long startNo, ref long endNo, out List<byte[]> datas, out DateTime firstDataTime, out ReadDataError errorCode)
+            {
+                bool result = base.ReadData(monitorGroupIndex, ref startNo, ref endNo, out datas, out firstDataTime, out errorCode);
+                if (++this.reads == 3)
+                {
+                    errorCode = ReadDataError.ConfigChanged;
+                    result = false;
+                }
+                return result;
+            }
+        }
+
         [Fact]
         public void NoDeviceAtTheFirstTryIsFirstConnectFailed()
         {
@@ -165,6 +207,30 @@ namespace MelviRix.Device.Tests
                 run.Start(new ChannelLessDevice((UInt16)run.Port));
                 Assert.True(run.WaitForError(MonitorErrorType.NoAvailableChannel, 5));
                 Assert.False(run.Device.IsMonitorSessionStarted());
+            }
+        }
+
+        [Fact]
+        public void NoMonitorSettingIsNoAvailableChannel()
+        {
+            using (DeviceRun run = new DeviceRun(0.5, 600))
+            {
+                run.Start(new SettingLessDevice((UInt16)run.Port));
+                Assert.True(run.WaitForError(MonitorErrorType.NoAvailableChannel, 5));
+                Assert.False(run.Device.IsMonitorSessionStarted());
+            }
+        }
+
+        [Fact]
+        public void AReadReportingAConfigChangeReadsTheConfigAgain()
+        {
+            using (DeviceRun run = new DeviceRun(0.5, 600))
+            {
+                ConfigChangingDevice device = new ConfigChangingDevice((UInt16)run.Port);
+                run.Start(device);
+                Assert.True(Loopback.WaitFor(delegate() { return device.ConfigReads >= 2; }, 5));
+                Assert.True(run.WaitForRecords(0, 4, 10));
+                Assert.Equal(0, device.GetNewestSessionNo());
             }
         }
     }

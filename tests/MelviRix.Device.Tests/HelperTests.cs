@@ -14,7 +14,9 @@ namespace MelviRix.Device.Tests
             Assert.Equal("A025", ChannelNoHelper.ConvertToDeviceChannelNo(ChannelNoHelper.Convert("A025")));
             Assert.Equal("CHC010", ChannelNoHelper.Convert(ChannelNoHelper.Convert("C010")));
             Assert.Equal("0012", ChannelNoHelper.ConvertToDeviceChannelNo(ChannelNoHelper.Convert("0012")));
-            Assert.Equal(25u, ChannelNoHelper.ConvertFromFullStr("CHA025"));
+            Assert.Equal(ChannelNoHelper.Convert("A025"), ChannelNoHelper.ConvertFromFullStr("CHA025"));
+            Assert.Equal(ChannelNoHelper.Convert("C010"), ChannelNoHelper.ConvertFromFullStr("CHC010"));
+            Assert.Equal("CHB025", ChannelNoHelper.Convert(ChannelNoHelper.ConvertFromFullStr("CHB025")));
             Assert.Equal(12u, ChannelNoHelper.ConvertFromFullStr("CH0012"));
             Assert.Equal(1u, ChannelNoHelper.ConvertFromFullStr("X12"));
         }

@@ -11,18 +11,24 @@ namespace MelviRix.Device.Tests
         static readonly DateTime Origin = new DateTime(2026, 12, 18, 10, 0, 0);
 
         /// <summary>
-        /// A session of one group with a 1 s interval holding device numbers first to last, each
-        /// record holding its device number.
+        /// A session of groupNum alike groups with a 1 s interval holding device numbers first to
+        /// last, each record holding its device number.
         /// </summary>
-        static MonitorSession Create(long firstNo, long lastNo)
+        static MonitorSession Create(long firstNo, long lastNo, int groupNum = 1)
         {
             DeviceMonitorSetting setting = new DeviceMonitorSetting();
-            setting.MonitorGroups.Add(new MonitorGroupSetting());
-            setting.MonitorGroups[0].Channels.Add(new ChannelInfo());
+            for (int i = 0; i < groupNum; i++)
+            {
+                setting.MonitorGroups.Add(new MonitorGroupSetting());
+                setting.MonitorGroups[i].Channels.Add(new ChannelInfo());
+            }
             MonitorSession session = new MonitorSession(setting);
-            session.ConstructDataProvider(0, Origin.AddSeconds(firstNo), firstNo);
-            for (long no = firstNo; no <= lastNo; no++)
-                Assert.Equal(1, session.AppendData(0, BitConverter.GetBytes(no)));
+            for (int i = 0; i < groupNum; i++)
+            {
+                session.ConstructDataProvider(i, Origin.AddSeconds(firstNo), firstNo);
+                for (long no = firstNo; no <= lastNo; no++)
+                    Assert.Equal(1, session.AppendData(i, BitConverter.GetBytes(no)));
+            }
             return session;
         }
 
@@ -36,6 +42,12 @@ namespace MelviRix.Device.Tests
             shifted.ConstructDataProvider(0, Origin.AddSeconds(111), 110);
             shifted.AppendData(0, new byte[8]);
             Assert.False(session.IsDataTimeConsistentWith(shifted));
+
+            // A consistent group after an inconsistent one does not make the sessions consistent.
+            shifted = Create(110, 110, 2);
+            shifted.ConstructDataProvider(0, Origin.AddSeconds(111), 110);
+            shifted.AppendData(0, new byte[8]);
+            Assert.False(Create(100, 104, 2).IsDataTimeConsistentWith(shifted));
 
             Assert.False(new MonitorSession(new DeviceMonitorSetting()).IsDataTimeConsistentWith(Create(1, 1)));
         }
@@ -68,6 +80,11 @@ namespace MelviRix.Device.Tests
             session.CombineSession(Create(110, 112));
             session.GetDataRange(0, out startNo, out endNo);
             Assert.Equal(7, endNo);
+
+            // A group without records takes the new session's records with their device numbers.
+            MonitorSession empty = Create(0, -1);
+            empty.CombineSession(Create(105, 107));
+            Assert.Equal(107, empty.ConvertToDeviceDataNo(0, 2));
         }
 
         [Fact]

@@ -12,6 +12,11 @@ namespace MelviRix.Device.Tests
         public void ScansRunAtScheduledSlotsAndFlagTheLateOnes()
         {
             ScanThread scanThread = new ScanThread();
+            // Before Start no thread runs the action: it is dropped, and the caller goes on.
+            Thread caller = new Thread(delegate() { scanThread.SyncExecute(delegate() { }); });
+            caller.IsBackground = true;
+            caller.Start();
+            Assert.True(caller.Join(2000));
             scanThread.Interval = TimeSpan.FromMilliseconds(200);
             List<DateTime> times = new List<DateTime>();
             List<bool> skips = new List<bool>();
@@ -35,6 +40,8 @@ namespace MelviRix.Device.Tests
             Assert.True(Loopback.WaitFor(delegate() { lock (times) { return times.Count >= 4; } }, 5));
             int actionThreadId = 0;
             scanThread.SyncExecute(delegate() { actionThreadId = Thread.CurrentThread.ManagedThreadId; });
+            // An action's exception reaches its caller, and the scan thread goes on.
+            Assert.Throws<InvalidOperationException>(delegate() { scanThread.SyncExecute(delegate() { throw new InvalidOperationException(); }); });
             scanThread.Stop();
 
             Assert.True(stopped);
