@@ -559,7 +559,8 @@ namespace MelviRix.Device
                 {
                     this.isReadyToRequireData = UpdateDeviceConfig();
 
-                    if (GetDeviceMonitorSetting() == null || GetDeviceMonitorSetting().GetTotalChannelNum() <= 0)
+                    DeviceMonitorSetting deviceMonitorSetting = GetDeviceMonitorSetting();
+                    if (deviceMonitorSetting == null || deviceMonitorSetting.GetTotalChannelNum() <= 0)
                     {
                         this.isReadyToRequireData = false;
                         if (this.OnMonitorError != null)
