@@ -22,23 +22,23 @@ namespace MelviRix.Device
         public static string Convert(UInt32 chNo)
         {
             string chNoStr = "";
-            UInt32 preFlag = chNo & CHNOTYPE_NumericMask;
+            UInt32 numericNo = chNo & CHNOTYPE_NumericMask;
             UInt32 chNoType = chNo & (CHNOTYPE_CharPrefix | CHNOTYPE_CharPostfix);
 
             if (chNoType == CHNOTYPE_Numeric)       // 纯数字
             {
-                chNoStr = string.Format("CH{0:0000}", preFlag);
+                chNoStr = string.Format("CH{0:0000}", numericNo);
             }
             else if (chNoType == CHNOTYPE_CharPrefix || chNoType == CHNOTYPE_CharPostfix)   // 01～08
             {
                 char chChar = (char)(((chNo & CHNOTYPE_CharMask) >> 24) + 'A');
                 if (chNoType == CHNOTYPE_CharPrefix)
                 {
-                    chNoStr = string.Format("CH{0}{1:000}", chChar, preFlag);
+                    chNoStr = string.Format("CH{0}{1:000}", chChar, numericNo);
                 }
                 else if (chNoType == CHNOTYPE_CharPostfix)
                 {
-                    chNoStr = string.Format("CH{0:000}{1}", preFlag, chChar);
+                    chNoStr = string.Format("CH{0:000}{1}", numericNo, chChar);
                 }
             }
             return chNoStr;
@@ -52,23 +52,23 @@ namespace MelviRix.Device
         public static string ConvertToDeviceChannelNo(UInt32 chNo)
         {
             string chNoStr = "";
-            UInt32 preFlag = chNo & CHNOTYPE_NumericMask;
+            UInt32 numericNo = chNo & CHNOTYPE_NumericMask;
             UInt32 chNoType = chNo & (CHNOTYPE_CharPrefix | CHNOTYPE_CharPostfix);
 
             if (chNoType == CHNOTYPE_Numeric)       // 纯数字
             {
-                chNoStr = string.Format("{0:0000}", preFlag);
+                chNoStr = string.Format("{0:0000}", numericNo);
             }
             else if (chNoType == CHNOTYPE_CharPrefix || chNoType == CHNOTYPE_CharPostfix)   // 01～08
             {
                 char chChar = (char)(((chNo & CHNOTYPE_CharMask) >> 24) + 'A');
                 if (chNoType == CHNOTYPE_CharPrefix)
                 {
-                    chNoStr = string.Format("{0}{1:000}", chChar, preFlag);
+                    chNoStr = string.Format("{0}{1:000}", chChar, numericNo);
                 }
                 else if (chNoType == CHNOTYPE_CharPostfix)
                 {
-                    chNoStr = string.Format("{0:000}{1}", preFlag, chChar);
+                    chNoStr = string.Format("{0:000}{1}", numericNo, chChar);
                 }
             }
             return chNoStr;
@@ -91,22 +91,22 @@ namespace MelviRix.Device
 
         public static UInt32 Convert(string chNoStr)
         {
-            UInt32 aaaChNo = 0;
+            UInt32 chNo = 0;
             if (chNoStr.StartsWith("A"))
             {      // A前缀
-                UInt32.TryParse(chNoStr.Substring(1, chNoStr.Length - 1), out aaaChNo);
-                aaaChNo = aaaChNo | CHNOTYPE_CharPrefix;
+                UInt32.TryParse(chNoStr.Substring(1, chNoStr.Length - 1), out chNo);
+                chNo = chNo | CHNOTYPE_CharPrefix;
             }
             else if (chNoStr.StartsWith("C"))
             {   // C前缀
-                UInt32.TryParse(chNoStr.Substring(1, chNoStr.Length - 1), out aaaChNo);
-                aaaChNo = aaaChNo | CHNOTYPE_CharPrefix | 0x02000000;
+                UInt32.TryParse(chNoStr.Substring(1, chNoStr.Length - 1), out chNo);
+                chNo = chNo | CHNOTYPE_CharPrefix | 0x02000000;
             }
             else
             {      // 纯数字
-                UInt32.TryParse(chNoStr, out aaaChNo);
+                UInt32.TryParse(chNoStr, out chNo);
             }
-            return aaaChNo;
+            return chNo;
         }
     }
 
