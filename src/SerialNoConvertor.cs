@@ -30,7 +30,7 @@ namespace MelviRix.Device
             {
                 for (int i = 0; i < strLen; i++)
                 {
-                    Int64 data = (Int64)serialNoStr[strLen - 1 - i];                    
+                    Int64 data = serialNoStr[strLen - 1 - i];                    
                     // For "AB", 'B' (66) goes in at shift 0 and 'A' (65) at shift 7, giving 65 *
                     // 128 + 66 = 8386.
                     serialNo |= (data << (7 * i));
