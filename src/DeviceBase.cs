@@ -452,7 +452,7 @@ namespace MelviRix.Device
             if (this.isReadyToRequireData)
             {
                 #region 读取数据
-                bool requireSuccess = false;
+                bool requireFailed = false;
                 List<DataRange> dataRanges = GetDataRangeToRequire();
                 for (int i = 0; i < dataRanges.Count; i++)  // 以组为单位
                 {
@@ -504,7 +504,7 @@ namespace MelviRix.Device
                         }
                         else
                         {
-                            requireSuccess = true;
+                            requireFailed = true;
                             string errormsg = string.Format("从设备获取数据时发生错误，错误类型: {0}", error.ToString());
                             LogWriter.Instance.WriteToLog(EventLogEntryType.Error, errormsg);
                             if (this.OnMonitorError != null)
@@ -541,7 +541,7 @@ namespace MelviRix.Device
                 }
                 #endregion
 
-                result = !requireSuccess;
+                result = !requireFailed;
             }
             return result;
         }
